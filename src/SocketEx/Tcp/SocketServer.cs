@@ -76,6 +76,7 @@ namespace SocketEx.Tcp
             {
                 return false;
             }
+            Port = port;
             return Bind();
         }
 

@@ -29,7 +29,11 @@ namespace SocketEx.Udp
         {
             var endPoint = new IPEndPoint(IPAddress.Any, port);
             _udpClient = new UdpClient(endPoint);
-            _udpClient.Client.IOControl(_sioUdpConnreset, new byte[] { Convert.ToByte(false) }, null);
+            try
+            {
+                _udpClient.Client.IOControl(_sioUdpConnreset, new byte[] { Convert.ToByte(false) }, null);
+            }
+            catch { }
             var myThreadReceive = new Thread(OnReceiv)
             {
                 IsBackground = true,
