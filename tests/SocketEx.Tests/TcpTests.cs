@@ -1,6 +1,7 @@
 #region using
 
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
@@ -177,7 +178,9 @@ namespace SocketEx.Tests
                 Assert.Equal(SocketState.Connect, Next(serverStates));
 
                 Assert.Equal(SocketState.Abnormal, Next(serverStates));
+                var away = Stopwatch.StartNew();
                 Assert.Equal(SocketState.Connect, Next(serverStates, 2 * Wait));
+                Assert.InRange(away.ElapsedMilliseconds, 4000, 2 * Wait);
                 Assert.Equal(SocketState.Connect, client.State);
             }
         }
