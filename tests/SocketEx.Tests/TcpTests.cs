@@ -182,6 +182,10 @@ namespace SocketEx.Tests
                 Assert.Equal(SocketState.Connect, Next(serverStates, 2 * Wait));
                 Assert.InRange(away.ElapsedMilliseconds, 4000, 2 * Wait);
                 Assert.Equal(SocketState.Connect, client.State);
+
+                Assert.Equal(SocketState.Abnormal, Next(serverStates));
+                client.Close();
+                Assert.False(serverStates.TryTake(out _, Wait + 1000), "connected again after Close");
             }
         }
 
@@ -201,6 +205,7 @@ namespace SocketEx.Tests
 
                 closed.Close();
                 Assert.Equal(SocketState.Dispose, Next(closedStates));
+                Assert.False(closed.Send(new byte[] { 1 }));
                 Assert.True(SpinWait.SpinUntil(() => server.ClientCount == 1, Wait));
 
                 disposed.Dispose();

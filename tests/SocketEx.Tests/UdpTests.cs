@@ -1,5 +1,6 @@
 #region using
 
+using System;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
@@ -24,6 +25,7 @@ namespace SocketEx.Tests
             {
                 var heard = new BlockingCollection<string>();
                 receiver.Receive += (data, point) => heard.Add(Encoding.UTF8.GetString(data) + " from " + point);
+                receiver.Receive += (data, point) => throw new InvalidOperationException("subscriber fails");
                 receiver.OpenUdp(5600);
                 sender.OpenUdp(5601);
                 stranger.OpenUdp(5602);

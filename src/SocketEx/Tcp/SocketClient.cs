@@ -263,7 +263,8 @@ namespace SocketEx.Tcp
             {
                 CloseSocket();
                 Thread.Sleep(5000);
-                ReceiveTimeoutConnect();
+                if (State == SocketState.Connect)
+                    ReceiveTimeoutConnect();
             }
             catch
             {
@@ -315,7 +316,7 @@ namespace SocketEx.Tcp
                 return true;
 
             if (IsDispose)
-                return true;
+                return false;
 
             lock (sendLock)
             {
@@ -344,6 +345,7 @@ namespace SocketEx.Tcp
                         }
                         catch
                         {
+                            length = 0;
                         }
 
                         if (buff.Length != length)

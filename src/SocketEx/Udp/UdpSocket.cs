@@ -55,10 +55,11 @@ namespace SocketEx.Udp
                     var data = _udpClient.Receive(ref ipEndPoint);
                     Receive?.Invoke(data, ipEndPoint);
                 }
-                catch
+                catch (ObjectDisposedException)
                 {
                     return;
                 }
+                catch { }
             }
         }
 
