@@ -35,7 +35,7 @@ namespace SocketEx.Tcp
 
         private bool WaitReturn = false;
 
-        private byte[] SendReslut = new byte[0];
+        private byte[] SendResult = new byte[0];
 
         #endregion
 
@@ -232,7 +232,7 @@ namespace SocketEx.Tcp
                 Array.Copy(data, 0, byTmp, 0, length);
                 if (WaitReturn)
                 {
-                    SendReslut = byTmp;
+                    SendResult = byTmp;
                     WaitReturn = false;
                     mre.Set();
                 }
@@ -286,7 +286,7 @@ namespace SocketEx.Tcp
                         OnConnectChanged();
                         return;
                     }
-                    StertReceiveTimeout();
+                    StartReceiveTimeout();
                     SocketReceive();
                 }
                 catch { }
@@ -389,14 +389,14 @@ namespace SocketEx.Tcp
 
                 try
                 {
-                    SendReslut = new byte[0];
+                    SendResult = new byte[0];
                     mre.Reset();
                     WaitReturn = true;
                     Socket.Send(data);
                     mre.WaitOne(5000);
                     WaitReturn = false;
-                    var result = SendReslut;
-                    SendReslut = new byte[0];
+                    var result = SendResult;
+                    SendResult = new byte[0];
                     return result;
                 }
                 catch
@@ -422,7 +422,7 @@ namespace SocketEx.Tcp
 
 
         private Thread ThreadReceive;
-        private void StertReceiveTimeout()
+        private void StartReceiveTimeout()
         {
             LastReceiveTime = DateTime.Now;
 
@@ -457,7 +457,7 @@ namespace SocketEx.Tcp
         {
             if (State == SocketState.Connect)
             {
-                StertReceiveTimeout();
+                StartReceiveTimeout();
             }
 
             ConnectChanged?.Invoke(this);
