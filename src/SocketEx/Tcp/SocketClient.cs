@@ -139,7 +139,7 @@ namespace SocketEx.Tcp
                 try
                 {
                     TimeoutObject.Reset();
-                    Socket.BeginConnect(IP, Port, new AsyncCallback(CallBackMethod), Socket);
+                    Socket.BeginConnect(IP, Port, new AsyncCallback(ConnectCallback), Socket);
                     if (TimeoutObject.WaitOne(ConnectTimeout, false))
                     {
                         if (!IsConnectionSuccessful)
@@ -506,15 +506,15 @@ namespace SocketEx.Tcp
 
         #endregion
 
-        private void CallBackMethod(IAsyncResult asyncresult)
+        private void ConnectCallback(IAsyncResult asyncresult)
         {
             try
             {
                 IsConnectionSuccessful = false;
-                var tcpclient = asyncresult.AsyncState as Socket;
-                if (tcpclient != null)
+                var socket = asyncresult.AsyncState as Socket;
+                if (socket != null)
                 {
-                    tcpclient.EndConnect(asyncresult);
+                    socket.EndConnect(asyncresult);
                     IsConnectionSuccessful = true;
                 }
             }
