@@ -15,7 +15,7 @@ namespace SocketEx.Udp
 
         private UdpClient _udpClient = new UdpClient();
 
-        private readonly int _sioUdpConnreset = -1744830452;
+        private readonly int _sioUdpConnreset = unchecked((int)(IocIn | IocVendor | 12));
         private readonly object _sendLock = new object();
 
         private const uint IocIn = 0x80000000;
